@@ -37,5 +37,16 @@ namespace BackEnd.Tests
             Assert.Equal("ui", _manager.GetWorkItemField(stored, WorkItemField.Tags));
             Assert.Equal("Ann", _manager.GetWorkItemField(stored, WorkItemField.AssignedTo));
         }
+
+        [Fact]
+        public void UpdateWorkItem_SetsPriorityThatGetWorkItemFieldReadsWithTheTitle()
+        {
+            var workItem = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Slow");
+
+            _manager.UpdateWorkItem(workItem, new Dictionary<WorkItemField, string> {{WorkItemField.Priority, "1"}});
+
+            Assert.Equal("1", _manager.GetWorkItemField(workItem, WorkItemField.Priority));
+            Assert.Equal("Slow", _manager.GetWorkItemField(workItem, WorkItemField.Title));
+        }
     }
 }

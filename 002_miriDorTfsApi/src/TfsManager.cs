@@ -35,8 +35,7 @@ namespace miriDor.TfsApi
 
         #region Private-Dictionaries
         /// <summary>
-        /// Author1 and AssignedTo both map to "Assigned To". Priority and Title have no entry, so
-        /// using them throws KeyNotFoundException.
+        /// Author1 and AssignedTo both map to "Assigned To".
         /// </summary>
         private readonly Dictionary<WorkItemField, string> _fieldMapping = new Dictionary<WorkItemField, string>
         {
@@ -47,7 +46,9 @@ namespace miriDor.TfsApi
             {WorkItemField.Author4, "FourthAuthor"},
             {WorkItemField.Tags, "Tags"},
             {WorkItemField.Automation, "AutomationPath"},
-            {WorkItemField.Stories, "StoriesField"}
+            {WorkItemField.Stories, "StoriesField"},
+            {WorkItemField.Priority, "Priority"},
+            {WorkItemField.Title, "Title"}
         };
 
         /// <summary>
@@ -137,8 +138,6 @@ namespace miriDor.TfsApi
             {
                 foreach (var field in fields)
                 {
-                    // Throws for any key missing from _fieldMapping, which stops the item before
-                    // validation or save.
                     newWorkItem.Fields[_fieldMapping[field.Key]].Value = field.Value;
                 }
             }
