@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.TeamFoundation.Client;
 using miriDor.TfsApi;
@@ -47,6 +48,59 @@ namespace BackEnd.Tests
 
             Assert.Equal("1", _manager.GetWorkItemField(workItem, WorkItemField.Priority));
             Assert.Equal("Slow", _manager.GetWorkItemField(workItem, WorkItemField.Title));
+        }
+
+        [Fact]
+        public void Constructor_FallsBackToLegendForAnUnknownProject()
+        {
+            var manager = new TfsManager(Uri, Collection, "Unknown");
+
+            Assert.Same(_manager.GetWorkItemType("Bug"), manager.GetWorkItemType("Bug"));
+        }
+
+        [Fact]
+        public void CreateWorkItem_WithEmptyTitle_ThrowsAndStoresNothing()
+        {
+            var stored = _manager.GetWorkItemCollection("SELECT * FROM WorkItems").Count;
+
+            var error = Assert.Throws<Exception>(() => _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), ""));
+
+            Assert.Equal("WorkItem was not saved. Validation failed.", error.Message);
+            Assert.Equal(stored, _manager.GetWorkItemCollection("SELECT * FROM WorkItems").Count);
+        }
+
+        [Fact]
+        public void GetWorkItems_ReturnsTheItemsInTheOrderOfTheIds()
+        {
+            var first = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "First");
+            var second = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Second");
+
+            Assert.Equal(new[] {second, first}, _manager.GetWorkItems(new List<int> {second.Id, first.Id}));
+        }
+
+        [Fact]
+        public void GetWorkItemCollection_KeepsOnlyTheItemsMatchingTheCondition()
+        {
+            var tags = new Dictionary<WorkItemField, string> {{WorkItemField.Tags, "query"}};
+            var tagged = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Tagged", tags);
+            _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Untagged");
+
+            Assert.Equal(new[] {tagged}, _manager.GetWorkItemCollection("SELECT * FROM WorkItems WHERE [Tags] = 'query'"));
+        }
+
+        [Fact]
+        public void LinkWorkItems_AddsOneRelatedLinkPerChildThroughTheMappedEnd()
+        {
+            var parent = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Parent");
+            var child = _manager.CreateWorkItem(_manager.GetWorkItemType("Bug"), "Child");
+
+            _manager.LinkWorkItems(WorkItemLinkEndType.TestCase, parent, child.Id);
+            _manager.LinkWorkItems(WorkItemLinkEndType.TestCase, parent, child.Id);
+            _manager.LinkWorkItems(WorkItemLinkEndType.RelatedLink, parent, child.Id);
+
+            var link = Assert.Single(parent.Links);
+            Assert.Equal(child.Id, link.RelatedWorkItemId);
+            Assert.Equal("Test Case", link.LinkTypeEnd.Name);
         }
     }
 }
