@@ -148,11 +148,11 @@ namespace miriDor.TfsApi
                 testSteps = new List<Tuple<string, string>>();
             }
 
-            foreach (var steps in testSteps)
+            foreach (var step in testSteps)
             {
                 // Each tuple is (action, expected result), and steps are added in list order;
                 // every call also saves.
-                AddStepsToSharedStep(sharedStep, steps.Item1, steps.Item2);
+                AddStepsToSharedStep(sharedStep, step.Item1, step.Item2);
             }
 
             sharedStep.Save();
