@@ -146,7 +146,7 @@ namespace miriDor.TfsApi
             // instead of a server save error.
             if (!ValidateWorkItem(newWorkItem))
             {
-                throw new Exception(string.Format("WorkItem was not saved. Validation failed."));
+                throw new Exception("WorkItem was not saved. Validation failed.");
             }
 
             newWorkItem.Save();
@@ -163,7 +163,7 @@ namespace miriDor.TfsApi
             }
             if (!ValidateWorkItem(workItem))
             {
-                throw new Exception(string.Format("WorkItem was not saved. Validation failed."));
+                throw new Exception("WorkItem was not saved. Validation failed.");
             }
 
             workItem.Save();
